@@ -204,21 +204,21 @@ namespace Torritix.SupportAssist.Client.Agent.Service
                 ValidCertificateHashes = PluginsInformation.CertificateHash
             };
 
-            // The plugins start on the agent thread started next.
             _agent = new Torritix.Client.Framework.Agent.Agent(agentConfig);
-
-            _agent.StartThread();
 
             if (isFreshOrUpgrade)
             {
-                // The handler is attached after StartThread, so a PluginsStarted event raised
-                // before this line is not seen and no retry happens for it.
+                // The handler is attached before StartThread, so the PluginsStarted event that
+                // the agent thread raises is always seen.
                 _agent.PluginManager.PluginsStarted += PluginManager_PluginsStartedFreshOrUpgrade;
             }
             else
             {
                 _agent.PluginManager.PluginsStarted += PluginManager_PluginsServiceStarted;
             }
+
+            // The plugins start on the agent thread started here.
+            _agent.StartThread();
         }
 
         /// <summary>
