@@ -156,9 +156,9 @@ namespace Torritix.Client.Framework.Agent
             return loaded;
         }
 
-        public void StartPlugins<T>(IEnumerable<T> plugins) where T : IAgentPlugin
+        public void StartPlugins(IEnumerable<IAgentPlugin> plugins)
         {
-            foreach (T plugin in plugins)
+            foreach (IAgentPlugin plugin in plugins)
             {
                 plugin.Start();
             }
