@@ -125,16 +125,16 @@ namespace Torritix.Client.Framework.Agent
             var loaded = new List<T>();
             foreach (string path in sources)
             {
+                lock (_plugins)
+                {
+                    if (!_loadedPaths.Add(Path.GetFullPath(path)))
+                    {
+                        continue;
+                    }
+                }
                 Type[] types;
                 try
                 {
-                    lock (_plugins)
-                    {
-                        if (!_loadedPaths.Add(Path.GetFullPath(path)))
-                        {
-                            continue;
-                        }
-                    }
                     types = Assembly.LoadFrom(path).GetExportedTypes();
                 }
                 catch (Exception)
