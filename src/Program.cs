@@ -35,6 +35,11 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         /// Instance of SupportAssist service
         /// </summary>
         private IService _SupportAssistservice = null;
+
+        /// <summary>
+        /// Thread that initializes and starts the SupportAssist service
+        /// </summary>
+        private Thread _initializeServiceThread;
         private static Logger.ILogger Logger = Torritix.SupportAssist.Client.Logger.LogManager.GetLogger(typeof(ServiceBackgroundWorker));
         #endregion
 
@@ -56,12 +61,12 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         {
             // OnStart runs the work on its own thread so the start command can return at once; the
             // plugin load happens after the service already reports running.
-            Thread initializeServiceThread = new Thread(StartSupportAssistService)
+            _initializeServiceThread = new Thread(StartSupportAssistService)
             {
                 IsBackground = true
             };
 
-            initializeServiceThread.Start();
+            _initializeServiceThread.Start();
         }
 
         /// <summary>
@@ -74,8 +79,8 @@ namespace Torritix.SupportAssist.Client.Agent.Service
             // alive.
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);            
             Logger.Info("SupportAssist Service started");
-            // Assigned on the background thread, so a Stop or session change that arrives before
-            // this line finds the field still null.
+            // Assigned on the background thread; OnStop and OnSessionChange wait for this thread,
+            // so they never find the field still null.
             _SupportAssistservice = InitializeSupportAssistService();
             _SupportAssistservice.ServiceStart();
         }
@@ -98,7 +103,8 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         protected override void OnStop()
         {
             Logger.Info("SupportAssist Service stopped");
-            // Relies on StartSupportAssistService having already set the field.
+            // Waits until StartSupportAssistService has set the field and started the service.
+            _initializeServiceThread.Join();
             _SupportAssistservice.ServiceStop();
         }
 
@@ -108,6 +114,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         /// <param name="changeDescription">Status changes for a session. </param>
         protected override void OnSessionChange(System.ServiceProcess.SessionChangeDescription changeDescription)
         {
+            _initializeServiceThread.Join();
             _SupportAssistservice.OnSessionChange(changeDescription);
         }
 

@@ -110,6 +110,21 @@ namespace Torritix.SupportAssist.Client.Agent.Service.Tests
         }
 
         [Fact]
+        public void SessionChangeAndStopSentDuringTheStartWaitForTheService()
+        {
+            SetInstallState("false", "false", "true");
+            var stopped = new TestWorker();
+            stopped.StartService();
+            stopped.StopService();
+            var changed = new TestWorker();
+            changed.StartService();
+            changed.SessionChange(SessionChangeReason.SessionLogon);
+            changed.StopService();
+
+            Assert.Equal(2, Lines("Probe plugin stopped"));
+        }
+
+        [Fact]
         public void StopGoesOnWhenAnExternalPluginFailsToUnload()
         {
             SetInstallState("false", "false", "true");
@@ -208,6 +223,15 @@ namespace Torritix.SupportAssist.Client.Agent.Service.Tests
             public void StartService() => OnStart(new string[0]);
 
             public void StopService() => OnStop();
+
+            /// <summary>
+            /// Builds the service late, so a command sent right after the start comes before it.
+            /// </summary>
+            protected override IService InitializeSupportAssistService()
+            {
+                Thread.Sleep(200);
+                return base.InitializeSupportAssistService();
+            }
 
             public void SessionChange(SessionChangeReason reason)
             {
