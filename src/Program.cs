@@ -34,7 +34,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         /// <summary>
         /// Instance of SupportAssist service
         /// </summary>
-        private IService _SupportAssistservice = null;
+        private IService _supportAssistService = null;
 
         /// <summary>
         /// Thread that initializes and starts the SupportAssist service
@@ -81,8 +81,8 @@ namespace Torritix.SupportAssist.Client.Agent.Service
             Logger.Info("SupportAssist Service started");
             // Assigned on the background thread; OnStop and OnSessionChange wait for this thread,
             // so they never find the field still null.
-            _SupportAssistservice = InitializeSupportAssistService();
-            _SupportAssistservice.ServiceStart();
+            _supportAssistService = InitializeSupportAssistService();
+            _supportAssistService.ServiceStart();
         }
         
         /// <summary>
@@ -105,7 +105,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
             Logger.Info("SupportAssist Service stopped");
             // Waits until StartSupportAssistService has set the field and started the service.
             _initializeServiceThread.Join();
-            _SupportAssistservice.ServiceStop();
+            _supportAssistService.ServiceStop();
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         protected override void OnSessionChange(System.ServiceProcess.SessionChangeDescription changeDescription)
         {
             _initializeServiceThread.Join();
-            _SupportAssistservice.OnSessionChange(changeDescription);
+            _supportAssistService.OnSessionChange(changeDescription);
         }
 
         /// <summary>
