@@ -77,7 +77,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
             // Registered on the worker thread before anything else, so exceptions during plugin
             // initialization are also logged. The handler only logs; it does not keep the process
             // alive.
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);            
+            AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
             Logger.Info("SupportAssist Service started");
             // Assigned on the background thread; OnStop and OnSessionChange wait for this thread,
             // so they never find the field still null.
@@ -112,7 +112,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         /// Method from ServiceBase is invoked when a change event is received.
         /// </summary>
         /// <param name="changeDescription">Status changes for a session. </param>
-        protected override void OnSessionChange(System.ServiceProcess.SessionChangeDescription changeDescription)
+        protected override void OnSessionChange(SessionChangeDescription changeDescription)
         {
             _initializeServiceThread.Join();
             _supportAssistService.OnSessionChange(changeDescription);
@@ -127,7 +127,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         {
             // Assumes ExceptionObject is an Exception; any other thrown object would make this
             // line itself throw.
-            Logger.Error($"Unhandled exception caught with exception details - {Convert.ToString((e.ExceptionObject as Exception).Message)} " + $"& stacktrace - {Convert.ToString((e.ExceptionObject as Exception).StackTrace)}");
+            Logger.Error($"Unhandled exception caught with exception details - {(e.ExceptionObject as Exception).Message} & stacktrace - {(e.ExceptionObject as Exception).StackTrace}");
         }
     }
 }
