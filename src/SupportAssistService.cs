@@ -101,7 +101,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
                 // every framework plugin assembly.
                 return new string[]
                 {
-                    $"Torritix.Client.Framework.Plugin.*dll",
+                    "Torritix.Client.Framework.Plugin.*dll",
                     "Torritix.SupportAssist.Client.Plugin.CentralDataStore.dll",
                     "Torritix.SupportAssist.Client.Plugin.Controller.dll",
                     "Torritix.SupportAssist.Client.Plugin.Entitlements.dll",
@@ -136,7 +136,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
                 Logger.Info("Full package is not installed, hence loading MSI plugins only");
                 return new string[]
                 {
-                    $"Torritix.Client.Framework.Plugin.*dll",
+                    "Torritix.Client.Framework.Plugin.*dll",
                     "Torritix.SupportAssist.Client.Plugin.CentralDataStore.dll",
                     "Torritix.SupportAssist.Client.Plugin.Controller.dll",
                     "Torritix.SupportAssist.Client.Plugin.Entitlements.dll",
@@ -223,7 +223,7 @@ namespace Torritix.SupportAssist.Client.Agent.Service
 
         /// <summary>
         /// Plugins start retry if it is failed to load in the first attempt
-        /// Threshold : 17 pulgins
+        /// Threshold : 17 plugins
         /// </summary>
         private void PluginManager_PluginsServiceStarted(object sender, PluginsStartedEventArgs e)
         {
@@ -238,10 +238,9 @@ namespace Torritix.SupportAssist.Client.Agent.Service
             else
             {
                 Logger.Warning("Number of pulgins loaded while retrying during service start is : " + totalLoadedPlugins);
-                string[] pluginWildCards = PluginWildCards();
                 // Reload uses the current wildcards without the bootstrapper, matching the normal
                 // start path.
-                LoadMissedPluginsInAgent(pluginWildCards);
+                LoadMissedPluginsInAgent(PluginWildCards());
             }
         }
 
@@ -288,12 +287,12 @@ namespace Torritix.SupportAssist.Client.Agent.Service
             // sit beside the service binary.
             Assembly executingAssembly = Assembly.GetExecutingAssembly();
 
-            var pluginSources = new PluginSource.PluginSourcesBuilder<Torritix.Client.Framework.Interfaces.IAgentPlugin>().
+            var pluginSources = new PluginSource.PluginSourcesBuilder<IAgentPlugin>().
                                                    AddAssembly(executingAssembly.Location).
                                                    AddDirectory(Path.GetDirectoryName(executingAssembly.Location), wildCards).
                                                    Build();
 
-            var loadedPlugins = _agent.PluginManager.LoadPluginsFromSources<Torritix.Client.Framework.Interfaces.IAgentPlugin>(pluginSources);
+            var loadedPlugins = _agent.PluginManager.LoadPluginsFromSources<IAgentPlugin>(pluginSources);
 
             // Starts only the plugins loaded by this call; plugins already running are left as
             // they are.
@@ -321,6 +320,6 @@ namespace Torritix.SupportAssist.Client.Agent.Service
         /// <summary>
         /// Method to handle session change events
         /// </summary>
-        public void OnSessionChange(System.ServiceProcess.SessionChangeDescription changeDescription);
+        public void OnSessionChange(SessionChangeDescription changeDescription);
     }
 }
